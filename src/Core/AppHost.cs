@@ -827,8 +827,3 @@ public sealed class AppHost : ObservableObject, IDisposable
         Color.Dispose();
     }
 }
-
-public sealed record ResOption(int Width, int Height, string Label)
-{
-    public bool IsNative => Width == 0;
-}

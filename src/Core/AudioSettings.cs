@@ -61,3 +61,6 @@ public sealed class AudioSettings : ObservableObject
             b.PropertyChanged += (_, _) => { changed(); OnPropertyChanged(nameof(Bands)); };
     }
 }
+
+/// <summary>Режим обработки звука: готовые пресеты или свой эквалайзер.</summary>
+public enum AudioMode { Steps, StepsAndShots, Comfort, Custom }

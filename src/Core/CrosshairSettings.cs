@@ -85,3 +85,5 @@ public sealed class CrosshairSettings : ObservableObject
     private static double Limit(double v, double min, double max, int digits = 0) =>
         Math.Round(Math.Clamp(double.IsFinite(v) ? v : min, min, max), digits);
 }
+
+public enum CrosshairStyle { Cross, CrossDot, Dot, Circle, CircleDot, TShape, TShapeDot }

@@ -46,3 +46,12 @@ internal sealed class ProfilesFile
     public string? RememberedToken { get; set; }
     public List<ProfileRecord> Profiles { get; set; } = new();
 }
+
+/// <summary>Локальный профиль: ник, соль и хеш пароля.</summary>
+public sealed class ProfileRecord
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string Salt { get; set; } = "";
+    public string Hash { get; set; } = "";
+}

@@ -62,3 +62,5 @@ public sealed class MapSettings : ObservableObject
     public double Opacity { get => _opacity; set => Set(ref _opacity, Math.Clamp(Math.Round(value, 2), 0.3, 1)); }
     public bool OnlyInGame { get => _onlyInGame; set => Set(ref _onlyInGame, value); }
 }
+
+public enum MapPosition { TopLeft, TopRight, BottomLeft, BottomRight }

@@ -23,3 +23,5 @@ public sealed class OverlaySettings : ObservableObject
     /// <summary>Прозрачность логотипа 0.3..1.</summary>
     public double LogoOpacity { get => _logoOpacity; set => Set(ref _logoOpacity, Math.Clamp(Math.Round(value, 2), 0.3, 1)); }
 }
+
+public enum ScreenCorner { TopLeft, TopRight, BottomLeft, BottomRight }

@@ -391,4 +391,7 @@ namespace TelbeRen.Services
         private sealed record SubscriptionDto(bool Active, bool Lifetime, DateTimeOffset? Until);
         private sealed record LicenseResponse(string License, AccountDto Account, SubscriptionDto Subscription, string? SiteUrl, string? Session);
     }
+
+    /// <summary>Итог проверки лицензии на сервере.</summary>
+    public enum LicenseCheck { Ok, Offline, Unavailable, NeedLogin, Banned }
 }

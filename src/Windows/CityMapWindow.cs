@@ -43,7 +43,7 @@ public sealed class CityMapWindow : Window
         Background = CityMapView.Frozen(255, 18, 18, 20);
         if (Application.Current.TryFindResource("UiFont") is FontFamily f) FontFamily = f;
 
-        View = new CityMapView(map, settings, editable: false);
+        View = new CityMapView(map, settings, compact: false);
         var root = new Grid();
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(290) });
         root.ColumnDefinitions.Add(new ColumnDefinition());
