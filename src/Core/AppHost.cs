@@ -254,7 +254,7 @@ public sealed class AppHost : ObservableObject, IDisposable
     {
         if (!ResolutionService.GameConfigTouched || Game.IsRunning) return;
         var native = Resolution.Native;
-        Resolution.WriteGameConfig(native.Width, native.Height, stretch: true);
+        Resolution.WriteGameConfig(native.Width, native.Height, native: true);
     }
 
     // ===========================================================
@@ -322,7 +322,7 @@ public sealed class AppHost : ObservableObject, IDisposable
         }
         Resolution.Restore();                 // возвращаем родное разрешение
         if (!S.Resolution.IsNative)           // и пишем конфиг игры, только если разрешение своё
-            Resolution.WriteGameConfig(S.Resolution.Width, S.Resolution.Height, stretch: false);
+            Resolution.WriteGameConfig(S.Resolution.Width, S.Resolution.Height, native: false);
         CloseOverlay();
         UpdateAudio();
         UpdateCrosshair();
@@ -341,7 +341,7 @@ public sealed class AppHost : ObservableObject, IDisposable
     public void LaunchGame()
     {
         if (!S.Resolution.IsNative)
-            ResolutionMessage = Resolution.WriteGameConfig(S.Resolution.Width, S.Resolution.Height, stretch: false);
+            ResolutionMessage = Resolution.WriteGameConfig(S.Resolution.Width, S.Resolution.Height, native: false);
         try { GameService.Launch(); }
         catch (Exception ex) { System.Windows.MessageBox.Show($"Не удалось запустить игру через Steam: {ex.Message}", "TelbeRen"); }
     }
@@ -756,14 +756,14 @@ public sealed class AppHost : ObservableObject, IDisposable
         if (r.IsNative)
         {
             var native = Resolution.Native;
-            msg = Game.IsRunning ? null : Resolution.WriteGameConfig(native.Width, native.Height, stretch: true);
+            msg = Game.IsRunning ? null : Resolution.WriteGameConfig(native.Width, native.Height, native: true);
             Resolution.Restore();
             if (Game.IsRunning) FitGameWindowSoon();
             msg ??= "Используется родное разрешение";
         }
         else
         {
-            msg = Game.IsRunning ? null : Resolution.WriteGameConfig(r.Width, r.Height, stretch: false);
+            msg = Game.IsRunning ? null : Resolution.WriteGameConfig(r.Width, r.Height, native: false);
             if (Game.IsRunning)
             {
                 var error = Resolution.ApplyDisplay(r.Width, r.Height, r.Stretch);
