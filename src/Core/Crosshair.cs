@@ -29,12 +29,12 @@ public sealed class CrosshairEditor : ObservableObject
         Settings = settings;
         Library = library;
         Host = host;
-        _last = Capture();
         _status = library.LoadWarning ?? "";
         // Personal presets are searched first, so one matching both lists is treated as personal.
         // Name and design must both match, or nothing is selected.
         _selected = library.Personal.Concat(library.BuiltIn)
             .FirstOrDefault(p => p.Name == settings.DraftName && p.Design == CrosshairDesign.Capture(settings));
+        _last = Capture();
         // An empty property name subscribes to every property. The weak event manager keeps the
         // settings object from holding this editor alive.
         PropertyChangedEventManager.AddHandler(settings, SettingsChanged, "");

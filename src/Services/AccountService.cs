@@ -257,7 +257,7 @@ namespace TelbeRen.Services
                 if (res.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     ClearLocal();
-                    return LicenseCheck.Unavailable;
+                    return LicenseCheck.NeedLogin;
                 }
                 var data = res.IsSuccessStatusCode ? await res.Content.ReadFromJsonAsync<LicenseResponse>(Json, ct) : null;
                 // A successful response clears the previous error.
@@ -266,7 +266,8 @@ namespace TelbeRen.Services
                 // license.
                 if (data == null || !Accept(data)) return LicenseCheck.Offline;
                 Save();
-                return IsActive ? LicenseCheck.Ok : LicenseCheck.Unavailable;
+                // The server answered: an ended subscription is read from IsActive by the callers.
+                return LicenseCheck.Ok;
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             { return Fallback(); }
