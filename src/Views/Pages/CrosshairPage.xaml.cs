@@ -63,7 +63,11 @@ public partial class CrosshairPage : UserControl
 
     private static CrosshairPreset PresetOf(object sender) => (CrosshairPreset)((FrameworkElement)sender).DataContext;
 
-    private void Preset_Click(object sender, MouseButtonEventArgs e) => _editor.Apply(PresetOf(sender));
+    private void Preset_Click(object sender, MouseButtonEventArgs e)
+    {
+        Focus(); // Ctrl+Z после выбора пресета доходит до страницы
+        _editor.Apply(PresetOf(sender));
+    }
     private void Delete_Click(object sender, RoutedEventArgs e) => Run(() => _editor.Delete(PresetOf(sender)));
     private void Move_Click(object sender, RoutedEventArgs e)
         => Run(() => _editor.MoveOfficial(PresetOf(sender), int.Parse((string)((Button)sender).Tag, CultureInfo.InvariantCulture)));
