@@ -62,7 +62,8 @@ public sealed class NumberBox : Border
             // Clearing focus raises LostKeyboardFocus, which commits again with the box unfocused,
             // so the text gets reformatted.
             if (e.Key == Key.Enter) { Commit(); Keyboard.ClearFocus(); }
-            else if (e.Key == Key.Escape) { ShowValue(); Keyboard.ClearFocus(); }
+            // Escape puts the current value back first, so the commit on focus loss discards the edit.
+            else if (e.Key == Key.Escape) { ShowValue(true); Keyboard.ClearFocus(); }
             else if (e.Key == Key.Up) { Nudge(1); e.Handled = true; }
             else if (e.Key == Key.Down) { Nudge(-1); e.Handled = true; }
         };
@@ -106,7 +107,8 @@ public sealed class NumberBox : Border
         // places removes float residue: 3 × 0.1 gives 0.30000000000000004, which becomes 0.3.
         v = Math.Clamp(Math.Round(v / Step) * Step, Minimum, Maximum);
         Value = Math.Round(v, 4);
-        ShowValue();
+        // Written even while focused, so a later commit does not reparse stale text.
+        ShowValue(true);
     }
 
     private void Commit()
@@ -131,10 +133,10 @@ public sealed class NumberBox : Border
         }
     }
 
-    private void ShowValue()
+    private void ShowValue(bool force = false)
     {
-        // The text is not rewritten while the user is typing in the box.
-        if (!_box.IsKeyboardFocused)
+        // The text is not rewritten while the user is typing in the box, unless forced.
+        if (force || !_box.IsKeyboardFocused)
         {
             _box.Text = Value.ToString(Format, CultureInfo.InvariantCulture) + Suffix;
         }
