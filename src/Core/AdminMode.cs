@@ -39,7 +39,7 @@ public static class AdminMode
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                or JsonException or ArgumentException or NotSupportedException)
+                or JsonException or ArgumentException or NotSupportedException or InvalidOperationException)
             {
                 _source = null; // never break on a bad pointer file
             }

@@ -103,8 +103,10 @@ public sealed class CityMap
         {
             Background = Png("map.png") ?? throw new InvalidOperationException("нет подложки карты")
         };
-        using var doc = JsonDocument.Parse(Res("city.json") ?? throw new InvalidOperationException("нет данных карты"));
-        using var icons = JsonDocument.Parse(Res("poi-icons.json") ?? throw new InvalidOperationException("нет значков"));
+        using var cityJson = Res("city.json") ?? throw new InvalidOperationException("нет данных карты");
+        using var iconsJson = Res("poi-icons.json") ?? throw new InvalidOperationException("нет значков");
+        using var doc = JsonDocument.Parse(cityJson);
+        using var icons = JsonDocument.Parse(iconsJson);
         var root = doc.RootElement;
         map.Width = root.GetProperty("width").GetDouble();
         map.Height = root.GetProperty("height").GetDouble();
