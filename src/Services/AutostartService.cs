@@ -62,7 +62,8 @@ public static class AutostartService
         // never get uninstalled — registering any of them would be pranking
         // the user on their next reboot.
         if (string.IsNullOrEmpty(exe) ||
-            !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return;
+            !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
+            Path.GetFileName(exe).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase)) return;
 
         using var key = Registry.CurrentUser.CreateSubKey(RunKey, true);
         // The quotes keep an exe path that contains spaces as one argument.
