@@ -348,12 +348,7 @@ namespace TelbeRen {
             }
             _contentLoaded = true;
             global::System.Uri resourceLocater = new global::System.Uri("/TelbeRen;component/app.xaml", global::System.UriKind.Relative);
-            
-            #line 1 "..\..\..\App.xaml"
             global::System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
         }
         
         /// <summary>
