@@ -88,7 +88,7 @@ public sealed class CityMapView : Grid
 
     private void OnSettings(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != "Layers") return;
+        if (e.PropertyName != nameof(MapSettings.Layers)) return;
         // Checked/Unchecked fire only when a box's value actually changes, and then write back the
         // value the settings already hold.
         foreach (var (key, box) in _boxes) box.IsChecked = _s.HasLayer(key);

@@ -116,7 +116,7 @@ public sealed class ResolutionService
     {
         try
         {
-            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Kefir\ROB RUN", true);
+            using var key = Registry.CurrentUser.CreateSubKey(GameService.UnityRegistryKey, true);
             if (key is null) return "Нет доступа к настройкам игры";
             var names = key.GetValueNames();
 

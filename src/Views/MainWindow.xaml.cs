@@ -187,7 +187,7 @@ public partial class MainWindow : Window
 		// work area.
 		if (msg == 0x0024)
 		{
-			var monitor = Win32.MonitorFromWindow(hwnd, 2);
+			var monitor = Win32.MonitorFromWindow(hwnd, Win32.MONITOR_DEFAULTTONEAREST);
 			if (monitor != nint.Zero)
 			{
 				var info = Win32.GetMonitor(monitor);

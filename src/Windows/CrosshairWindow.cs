@@ -39,7 +39,7 @@ public sealed class CrosshairWindow : Window
         {
             _hwnd = new WindowInteropHelper(this).Handle;
             int ex = Win32.GetWindowLong(_hwnd, Win32.GWL_EXSTYLE);
-            Win32.SetWindowLong(_hwnd, Win32.GWL_EXSTYLE, ex | Win32.WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | Win32.WS_EX_TOOLWINDOW | 0x08000000);
+            Win32.SetWindowLong(_hwnd, Win32.GWL_EXSTYLE, ex | Win32.WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | Win32.WS_EX_TOOLWINDOW | Win32.WS_EX_NOACTIVATE);
         };
     }
 

@@ -16,7 +16,7 @@ public sealed class AudioPageModel : ObservableObject
 		host.PropertyChanged += (_, e) =>
 		{
 			// "" means all properties changed.
-			if (e.PropertyName is "AudioStatus" or "") OnPropertyChanged(nameof(AudioStatus));
+			if (e.PropertyName is nameof(AppHost.AudioStatus) or "") OnPropertyChanged(nameof(AudioStatus));
 		};
 	}
 
