@@ -227,10 +227,10 @@ public sealed class CityMap
                     ? xe.GetInt32() : null;
                 // min only, or min equal to max, gives "×3". min 2 and max 5 gives "×2–5". Without
                 // min the text is empty even when max is present.
-                var prep = min is { } a
+                var amount = min is { } a
                     ? (a == max || max is null ? $"×{a}" : $"×{a}–{max}")
                     : "";
-                point.Loot.Add(new Loot(Str(l, "name") ?? "", Icon(l, "icon"), prep));
+                point.Loot.Add(new Loot(Str(l, "name") ?? "", Icon(l, "icon"), amount));
             }
             layer.Count++; map.Points.Add(point);
         }

@@ -69,16 +69,14 @@ public readonly struct ColorTransform
     public void ProcessBgra(byte[] src, byte[] dst)
     {
         var g = GammaLut();
-        var A = this.A; var O = this.O;
         float o0 = O[0] * 255, o1 = O[1] * 255, o2 = O[2] * 255;
         for (int i = 0; i + 3 < src.Length; i += 4)
         {
-            // In BGRA order, r holds the blue byte and b the red one, so each row below takes red,
-            // green and blue in the matrix's column order.
-            float r = src[i], gg = src[i + 1], b = src[i + 2];
-            float nr = A[0] * b + A[1] * gg + A[2] * r + o0;   // matrix rows R,G,B
-            float ng = A[3] * b + A[4] * gg + A[5] * r + o1;
-            float nb = A[6] * b + A[7] * gg + A[8] * r + o2;
+            // BGRA order: blue comes first and red third.
+            float blue = src[i], green = src[i + 1], red = src[i + 2];
+            float nr = A[0] * red + A[1] * green + A[2] * blue + o0;   // matrix rows R,G,B
+            float ng = A[3] * red + A[4] * green + A[5] * blue + o1;
+            float nb = A[6] * red + A[7] * green + A[8] * blue + o2;
             // Clamping before the int cast keeps the LUT index within 0..255.
             dst[i + 2] = g[(int)Math.Clamp(nr, 0, 255)];
             dst[i + 1] = g[(int)Math.Clamp(ng, 0, 255)];
