@@ -208,11 +208,3 @@ public sealed class UpdateService : ObservableObject
         return p;
     }
 }
-
-internal static class StringArrayExtensions
-{
-    /// <summary>
-    /// Exact, case-sensitive element match, used above for the ".." segment check.
-    /// </summary>
-    public static bool Contains(this string[] items, string value) => Array.IndexOf(items, value) >= 0;
-}

@@ -4,8 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using TelbeRen.Controls;
 using TelbeRen.Core;
-using ComboBox = System.Windows.Controls.ComboBox;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 namespace TelbeRen.Windows;
 
